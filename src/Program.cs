@@ -9,8 +9,8 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 internal static class Program {
-    internal const string Home = "https://studio.example/#analyze";
-    internal const string Host = "xray-viewer.example";
+    internal const string Home = "https://pulmosight.example/#analyze";
+    internal const string Host = "studio.workspace.example";
     internal static string SmokeReport;
     internal static string Profile;
     internal static int ExitCode;
@@ -50,11 +50,11 @@ internal static class Program {
     internal static bool Trusted(string value) {
         Uri u;
         // Only https on port 443 with no user info counts, for this service's host or the two
-        // studio hosts, compared ignoring case.
+        // custom-domain hosts, compared ignoring case.
         return Uri.TryCreate(value, UriKind.Absolute, out u) && u.Scheme == Uri.UriSchemeHttps && u.Port == 443
             && (string.Equals(u.DnsSafeHost, Host, StringComparison.OrdinalIgnoreCase)
-                || string.Equals(u.DnsSafeHost, "studio.example", StringComparison.OrdinalIgnoreCase)
-                || string.Equals(u.DnsSafeHost, "www.studio.example", StringComparison.OrdinalIgnoreCase))
+                || string.Equals(u.DnsSafeHost, "pulmosight.example", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(u.DnsSafeHost, "www.pulmosight.example", StringComparison.OrdinalIgnoreCase))
             && string.IsNullOrEmpty(u.UserInfo);
     }
     /// <summary>

@@ -33,13 +33,13 @@ sealed class Workspace : Form
         var menu = new MenuStrip();
         var file = new ToolStripMenuItem("PulmoSight");
         file.DropDownItems.Add("Home", null, delegate(object sender, EventArgs e) {
-            if (view.CoreWebView2 != null) view.CoreWebView2.Navigate("https://pulmosight.example/#analyze");
+            if (view.CoreWebView2 != null) view.CoreWebView2.Navigate(Program.Home);
         });
         file.DropDownItems.Add("Reload", null, delegate(object sender, EventArgs e) {
             if (view.CoreWebView2 != null) view.Reload();
         });
         file.DropDownItems.Add("Open in browser", null, delegate(object sender, EventArgs e) {
-            OpenExternal("https://pulmosight.example/#analyze");
+            OpenExternal(Program.Home);
         });
         file.DropDownItems.Add(new ToolStripSeparator());
         file.DropDownItems.Add("About PulmoSight", null, delegate(object sender, EventArgs e) {
@@ -162,7 +162,7 @@ sealed class Workspace : Form
             };
             report["webview_initialized"] = true;
             report["runtime_version"] = version;
-            core.Navigate("https://pulmosight.example/#analyze");
+            core.Navigate(Program.Home);
         }
         catch (WebView2RuntimeNotFoundException)
         {
