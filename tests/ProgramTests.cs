@@ -37,7 +37,8 @@ public class ProgramTests
         return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(work, "report.json")));
     }
 
-    string SmokeArguments { get { return "\"" + Exe + "\" --smoke-test \"" + work + "/report.json\" --profile \"" + work + "/profile\""; } }
+    string SmokeTest { get { return "--smoke-test \"" + work + "/report.json\" --profile \"" + work + "/profile\""; } }
+    string SmokeArguments { get { return "\"" + Exe + "\" " + SmokeTest; } }
 
     [Fact]
     public void CommandLineRejectsUnknownOrIncompleteSwitchesWithExitTwo()
@@ -78,5 +79,18 @@ public class ProgramTests
         // With no display the window cannot be made, so start-up itself throws.
         Assert.Equal(1, Run("mono", SmokeArguments, "DISPLAY", null));
         Assert.False((bool)Report()["ok"]);
+    }
+
+    [Fact]
+    public void SelfTestPassesAgainstTheWorkspaceStandIn()
+    {
+        Assert.Equal(0, Run(Path.Combine(Root, "stubs/start"), SmokeTest));
+        var report = Report();
+        foreach (string key in new[] { "success", "host_objects_disabled", "web_messages_disabled", "native_app_identification",
+            "synthetic_local_file_input_selected", "local_image_cleared", "blob_download_passed" })
+            Assert.True((bool)report[key], key);
+        foreach (var rule in (Dictionary<string, object>)report["navigation_policy"]) Assert.True((bool)rule.Value, rule.Key);
+        Assert.True((bool)((Dictionary<string, object>)report["page"])["fileInput"]);
+        Assert.Equal("PulmoSight desktop blob download test", File.ReadAllText(Path.Combine(work, "smoke-blob-download.txt")));
     }
 }
