@@ -252,7 +252,8 @@ namespace Microsoft.Web.WebView2.Core
             {
                 CoreWebView2DownloadOperation operation;
                 string guid = (string)p["guid"];
-                if (!downloads.TryGetValue(guid, out operation)) return;
+                // A cancelled download may finish before the cancel arrives: its file is dropped.
+                if (!downloads.TryGetValue(guid, out operation)) { File.Delete(Path.Combine(downloadFolder, guid)); return; }
                 downloads.Remove(guid);
                 if ((string)p["state"] != "completed") { operation.Change(CoreWebView2DownloadState.Interrupted); return; }
                 Directory.CreateDirectory(Path.GetDirectoryName(operation.ResultFilePath));
