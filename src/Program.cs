@@ -1,10 +1,6 @@
 using System;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 using System.Runtime.InteropServices;
-using System.Drawing.Drawing2D;
 using System.IO;
-using System.Security.Cryptography;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
