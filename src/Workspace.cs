@@ -223,7 +223,7 @@ sealed class Workspace : Form
             report["web_messages_disabled"] = !view.CoreWebView2.Settings.IsWebMessageEnabled;
             report["native_app_identification"] = view.CoreWebView2.Settings.UserAgent.Contains("PulmoSightWindows/1.0");
             var policy = new Dictionary<string, bool>();
-            policy["home_allowed"] = Program.Trusted("https://pulmosight.example/#analyze");
+            policy["home_allowed"] = Program.Trusted(Program.Home);
             policy["custom_domain_allowed"] = Program.Trusted("https://pulmosight.example/");
             policy["www_domain_allowed"] = Program.Trusted("https://www.pulmosight.example/");
             policy["custom_domain_suffix_blocked"] = !Program.Trusted("https://pulmosight.example.example.org/");
@@ -287,8 +287,7 @@ sealed class Workspace : Form
             Task completed = await Task.WhenAny(downloadDone.Task, Task.Delay(15000));
             // The download passes only if it completed in time and the saved file holds exactly
             // the text of the blob.
-            bool blobDownloaded = completed == downloadDone.Task && await downloadDone.Task && File.Exists(smokeDownload) && File.ReadAllText(smokeDownload) == "PulmoSight desktop blob download test";
-            bool blobDownloadPassed = blobDownloaded;
+            bool blobDownloadPassed = completed == downloadDone.Task && await downloadDone.Task && File.Exists(smokeDownload) && File.ReadAllText(smokeDownload) == "PulmoSight desktop blob download test";
             report["blob_download_passed"] = blobDownloadPassed;
             if (!selected || !blobDownloadPassed) throw new Exception("The local-image or blob-download smoke check did not pass.");
             Finish(true, null);
